@@ -55,12 +55,8 @@ public class ProgramTests : IClassFixture<Clips>
         return (p.ExitCode, output);
     }
 
-    static double Duration(string file)
-    {
-        var psi = new ProcessStartInfo("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{file}\"") { RedirectStandardOutput = true };
-        using var p = Process.Start(psi)!;
-        return double.Parse(p.StandardOutput.ReadToEnd(), CultureInfo.InvariantCulture);
-    }
+    static double Duration(string file) =>
+        double.Parse(Program.RunTool("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{file}\"", capture: true).Output, CultureInfo.InvariantCulture);
 
     [Fact]
     public void CycleIsCutAtTheMatchingFrame()
