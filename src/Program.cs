@@ -122,8 +122,8 @@ internal class Program
             }
 
             // The hard cut is used only for a real cycle or when --force is set. Otherwise the
-            // PingPong output is twice the source length and always starts and ends on the same
-            // frame.
+            // PingPong output plays the first and last frames once each, so neither the turn nor
+            // the seam shows a frame twice.
             if (best is not null && (hasCycle || force))
             {
                 // Harter Schnitt-Loop: nur bis zum Wiederholungspunkt behalten.
@@ -156,7 +156,7 @@ internal class Program
                     "-y -hide_banner -loglevel error -stats " +
                     "-i \"" + inputPath + "\" " +
                     "-filter_complex \"" +
-                    "[0:v]split[a][b];[b]reverse[r];[a][r]concat=n=2:v=1:a=0[vout]" +
+                    "[0:v]split[a][b];[b]trim=start_frame=1,reverse,trim=start_frame=1,setpts=PTS-STARTPTS[r];[a][r]concat=n=2:v=1:a=0[vout]" +
                     "\" -map \"[vout]\" -an " +
                     "-c:v libx264 -pix_fmt yuv420p -crf " + crf + " -preset medium -movflags +faststart " +
                     "\"" + output + "\"");

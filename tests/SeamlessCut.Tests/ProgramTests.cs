@@ -75,7 +75,8 @@ public class ProgramTests : IClassFixture<Clips>
         var (code, output) = Run(true, Path.Combine(dir, "nocycle.mp4"));
         Assert.Equal(0, code);
         Assert.Contains("PingPong", output);
-        Assert.Equal(10.0, Duration(Path.Combine(dir, "nocycle_loop.mp4")), 1);
+        // 125 frames forwards, then 123 backwards: neither the last nor the first frame is shown twice.
+        Assert.Equal(9.92, Duration(Path.Combine(dir, "nocycle_loop.mp4")), 2);
     }
 
     [Fact]
