@@ -92,7 +92,7 @@ internal class Program
             }
 
             string inputPath = new FileInfo(raw).FullName;
-            string output = Path.Combine(Path.GetDirectoryName(inputPath)!, Path.GetFileNameWithoutExtension(new FileInfo(inputPath).Name) + "_loop.mp4");
+            string output = Path.Combine(Path.GetDirectoryName(inputPath)!, Path.GetFileNameWithoutExtension(inputPath) + "_loop.mp4");
             Info("Quelle:   " + Path.GetFileName(inputPath));
 
             var (dRc, durationText) = RunTool(ffprobe!, "-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"" + inputPath + "\"", capture: true);
