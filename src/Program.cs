@@ -95,7 +95,7 @@ internal class Program
             string output = Path.Combine(Path.GetDirectoryName(inputPath)!, Path.GetFileNameWithoutExtension(inputPath) + "_loop.mp4");
             Info("Quelle:   " + Path.GetFileName(inputPath));
 
-            var (dRc, durationText) = RunTool(ffprobe!, "-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"" + inputPath + "\"", capture: true);
+            var (dRc, durationText) = RunTool(ffprobe, "-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"" + inputPath + "\"", capture: true);
             if (dRc != 0 || !double.TryParse(durationText.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double duration))
             {
                 Err("ffprobe konnte die Dauer nicht lesen.");
@@ -112,9 +112,8 @@ internal class Program
                 continue;
             }
 
-            var best = FindBestSeamlessTime(ffmpeg!, inputPath, duration, minSeconds, sampleFps, threshold);
+            var best = FindBestSeamlessTime(ffmpeg, inputPath, duration, minSeconds, sampleFps, threshold);
             bool hasCycle = true;
-            double chosenTime;
             if (best is not null)
             {
                 Info($"Bester Treffer: t={best.Value.Time:0.00}s, Abweichung {best.Value.Difference:0.00} (0=identisch, 255=maximal)" + (best.Value.IsSeamless ? "" : " – kein echter Bewegungszyklus"));
@@ -127,11 +126,11 @@ internal class Program
             if (best is not null && (hasCycle || force))
             {
                 // Harter Schnitt-Loop: nur bis zum Wiederholungspunkt behalten.
-                chosenTime = best!.Value.Time;
+                double chosenTime = best.Value.Time;
                 Info($"Schneide bei: {chosenTime:0.00}s");
                 Info("Ergebnis: " + Path.GetFileName(output) + " (hart geschnitten, kein Ton)");
                 Console.WriteLine();
-                bool ok = RunFfmpeg(ffmpeg!,
+                bool ok = RunFfmpeg(ffmpeg,
                     "-y -hide_banner -loglevel error -stats " +
                     "-i \"" + inputPath + "\" " +
                     "-t " + chosenTime.ToString(CultureInfo.InvariantCulture) + " " +
@@ -152,7 +151,7 @@ internal class Program
                 Info("Modus:    PingPong (vorwaerts + exakt rueckwaerts)");
                 Info($"Ergebnis: {Path.GetFileName(output)} ({duration * 2:0.00} s, kein Ton)");
                 Console.WriteLine();
-                bool ok = RunFfmpeg(ffmpeg!,
+                bool ok = RunFfmpeg(ffmpeg,
                     "-y -hide_banner -loglevel error -stats " +
                     "-i \"" + inputPath + "\" " +
                     "-filter_complex \"" +
